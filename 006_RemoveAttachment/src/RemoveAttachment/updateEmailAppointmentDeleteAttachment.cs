@@ -1,0 +1,91 @@
+using System;
+using System.Linq;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+
+namespace RemoveAttachment
+{
+    public class updateEmailAppointmentDeleteAttachment : IPlugin
+    {
+        public void Execute(IServiceProvider serviceProvider)
+        {
+
+            ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
+            IPluginExecutionContext context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+            IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+            IOrganizationService service = factory.CreateOrganizationService(context.UserId);
+
+            if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is EntityReference)
+            {
+
+                #region get regarding activity ID
+                EntityReference value = (EntityReference)context.InputParameters["Target"];
+                Guid ATTachmentID = value.Id;
+
+                QueryExpression gotregingIDquery = new QueryExpression()
+                {
+                    Distinct = false,
+                    EntityName = "activitymimeattachment",
+                    ColumnSet = new ColumnSet(new string[] { "objectid", "objecttypecode" }),
+
+                    Criteria = new FilterExpression
+                    {
+                        Conditions =
+                        {
+                           new ConditionExpression("activitymimeattachmentid", ConditionOperator.Equal, ATTachmentID)
+
+                        }
+                    }
+                };
+
+                DataCollection<Entity> gotregingID = service.RetrieveMultiple(gotregingIDquery).Entities;
+                #endregion
+
+                if (gotregingID.Count > 0)
+                {
+                    Guid RegardingActivityGuID = new Guid(((EntityReference)gotregingID[0].Attributes["objectid"]).Id.ToString());
+                    string objecttypecode = gotregingID[0].Attributes["objecttypecode"].ToString();
+                    #region check if there other attachment exists and update activity if needed
+                    QueryExpression gotregingIDotherAttachmentquery = new QueryExpression()
+                    {
+                        Distinct = false,
+                        EntityName = "activitymimeattachment",
+                        ColumnSet = new ColumnSet(new string[] { "objectid", "objecttypecode", "activitymimeattachmentid" }),
+
+                        Criteria = new FilterExpression
+                        {
+                            Conditions =
+                        {
+                           new ConditionExpression("objectid", ConditionOperator.Equal, RegardingActivityGuID)
+
+                        }
+                        }
+                    };
+
+                    DataCollection<Entity> gotregingIDotherAttachmentCheck = service.RetrieveMultiple(gotregingIDotherAttachmentquery).Entities;
+                    // if we have more than one it means there other attachments, so we need not to do anything
+                    //but check to see if we have one attachment(itself still have not deleted) then need to update
+                    // the activity has attachemnt field to false
+                    if (gotregingIDotherAttachmentCheck.Count > 1)
+                    {
+                        Entity entity = service.Retrieve(objecttypecode,   RegardingActivityGuID, new ColumnSet(new String[] { "aoc_has_attachment" }));
+                       
+                       entity["aoc_has_attachment"] = true;
+                        service.Update(entity);
+
+                       
+                    }
+                    else
+                    {
+                        Entity entity = service.Retrieve(objecttypecode, RegardingActivityGuID, new ColumnSet(new String[] { "aoc_has_attachment" }));
+                        entity["aoc_has_attachment"] = false;
+                        service.Update(entity);
+                    }
+                    #endregion
+                }
+
+            }
+
+        }
+    }
+}
