@@ -340,21 +340,6 @@ public class DCRMPluginLicenseIServiceClient : System.ServiceModel.ClientBase<DC
     {
     }
 
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName) :
-            base(endpointConfigurationName)
-    {
-    }
-
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName, string remoteAddress) :
-            base(endpointConfigurationName, remoteAddress)
-    {
-    }
-
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) :
-            base(endpointConfigurationName, remoteAddress)
-    {
-    }
-
     public DCRMPluginLicenseIServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) :
             base(binding, remoteAddress)
     {

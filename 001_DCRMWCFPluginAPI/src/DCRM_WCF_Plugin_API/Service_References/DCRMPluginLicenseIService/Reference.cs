@@ -24,18 +24,6 @@ public partial class DCRMPluginLicenseIServiceClient : global::System.ServiceMod
     public DCRMPluginLicenseIServiceClient() {
     }
     
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName) : 
-            base(endpointConfigurationName) {
-    }
-    
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName, string remoteAddress) : 
-            base(endpointConfigurationName, remoteAddress) {
-    }
-    
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName, global::System.ServiceModel.EndpointAddress remoteAddress) : 
-            base(endpointConfigurationName, remoteAddress) {
-    }
-    
     public DCRMPluginLicenseIServiceClient(global::System.ServiceModel.Channels.Binding binding, global::System.ServiceModel.EndpointAddress remoteAddress) : 
             base(binding, remoteAddress) {
     }

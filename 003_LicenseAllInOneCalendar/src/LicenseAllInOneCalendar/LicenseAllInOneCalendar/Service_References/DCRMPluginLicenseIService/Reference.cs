@@ -16,7 +16,6 @@ public interface DCRMPluginLicenseIService {
     System.Threading.Tasks.Task<string> GetLicenseKeyAsync(string firstname, string lastname, string email, string domain, string sku, string licencetype, string crmzoneid);
 }
 
-[System.Diagnostics.DebuggerStepThroughAttribute()]
 [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
 public interface DCRMPluginLicenseIServiceChannel : DCRMPluginLicenseIService, System.ServiceModel.IClientChannel {
 }
@@ -26,18 +25,6 @@ public interface DCRMPluginLicenseIServiceChannel : DCRMPluginLicenseIService, S
 public partial class DCRMPluginLicenseIServiceClient : System.ServiceModel.ClientBase<DCRMPluginLicenseIService>, DCRMPluginLicenseIService {
     
     public DCRMPluginLicenseIServiceClient() {
-    }
-    
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName) : 
-            base(endpointConfigurationName) {
-    }
-    
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName, string remoteAddress) : 
-            base(endpointConfigurationName, remoteAddress) {
-    }
-    
-    public DCRMPluginLicenseIServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-            base(endpointConfigurationName, remoteAddress) {
     }
     
     public DCRMPluginLicenseIServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
