@@ -180,7 +180,7 @@ namespace Crm
         {
             var results = filter.Conditions.Select(condition => Matches(row, condition))
                 .Concat(filter.Filters.Select(child => Matches(row, child)));
-            return filter.FilterOperator == LogicalOperator.Or ? !results.Any() || results.Any(r => r) : results.All(r => r);
+            return filter.FilterOperator == LogicalOperator.Or ? results.Any(r => r) : results.All(r => r);
         }
 
         private bool Matches(Entity row, ConditionExpression condition)
