@@ -50,8 +50,33 @@ namespace Tests
             Assert.Equal(new[] { Owner }, Recipients(email));
             Assert.Equal(Caller, ((EntityReference)((Entity[])email["from"])[0]["partyid"]).Id);
             Assert.Equal(new DateTime(2026, 12, 14, 8, 30, 0, DateTimeKind.Utc), ((DateTime)email["scheduledstart"]).ToUniversalTime());
+            Assert.Equal(email["scheduledstart"], email["delayedemailsendtime"]);
             Assert.Contains(new DateTime(2026, 12, 14, 10, 0, 0).ToString(), (string)email["description"]);
             Assert.Equal(3, ((OptionSetValue)email["statuscode"]).Value);
+        }
+
+        [Fact]
+        public void DatesAsTheServiceGivesThemKeepTheirTimeOnAServerOutsideUtc()
+        {
+            OrganizationService service = Calendar("task", "aoc_isemail_reminder_task", "aoc_email_notification_minutes_task", true);
+            service.Update(Row("task", ActivityId, "scheduledstart", new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc),
+                "scheduledend", new DateTime(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc)));
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Notify(service, "task");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+
+            Entity email = Single(service, "email");
+            Assert.Equal(new DateTime(2026, 12, 14, 8, 30, 0, DateTimeKind.Utc), ((DateTime)email["scheduledstart"]).ToUniversalTime());
+            Assert.Contains(new DateTime(2026, 12, 14, 10, 0, 0).ToString(), (string)email["description"]);
         }
 
         [Theory]
@@ -65,7 +90,7 @@ namespace Tests
         {
             Entity[] parties = Enumerable.Range(1, 9).Select(mask => Row("activityparty", Guid.NewGuid(),
                 "activityid", new EntityReference(kind, ActivityId), "participationtypemask", new OptionSetValue(mask),
-                "partyid", new EntityReference("systemuser", Party(mask)))).ToArray();
+                "partyid", new EntityReference("contact", Party(mask)))).ToArray();
             OrganizationService service = Calendar(kind, reminder, minutes, true, parties);
 
             Notify(service, kind);
@@ -73,7 +98,37 @@ namespace Tests
             Guid[] wanted = expected == "owner" ? new[] { Owner } : expected.Split(',').Select(mask => Party(int.Parse(mask))).ToArray();
             Entity email = service.Records("email").Single(row => row.Id != ActivityId);
             Assert.Equal(wanted, Recipients(email));
+            Assert.All((Entity[])email["to"], party => Assert.Equal(expected == "owner" ? "systemuser" : "contact", ((EntityReference)party["partyid"]).LogicalName));
             Assert.Equal(3, ((OptionSetValue)email["statuscode"]).Value);
+        }
+
+        [Fact]
+        public void ATaskWithoutAStartOrOwnedByATeamIsSavedWithoutAReminder()
+        {
+            OrganizationService undated = Calendar("task", "aoc_isemail_reminder_task", "aoc_email_notification_minutes_task", true);
+            undated.Delete("task", ActivityId);
+            undated.Create(Row("task", ActivityId, "ownerid", new EntityReference("systemuser", Owner)));
+            OrganizationService teamOwned = Calendar("task", "aoc_isemail_reminder_task", "aoc_email_notification_minutes_task", true);
+            teamOwned.Update(Row("task", ActivityId, "ownerid", new EntityReference("team", Guid.NewGuid())));
+
+            Notify(undated, "task");
+            Notify(teamOwned, "task");
+
+            Assert.Empty(undated.Records("email"));
+            Assert.Empty(teamOwned.Records("email"));
+        }
+
+        [Fact]
+        public void AFaxOwnedByATeamNamesTheTeamAsItsResource()
+        {
+            Entity recipient = Row("activityparty", Guid.NewGuid(), "activityid", new EntityReference("fax", ActivityId),
+                "participationtypemask", new OptionSetValue(2), "partyid", new EntityReference("systemuser", Party(2)));
+            OrganizationService service = Calendar("fax", "aoc_isemail_reminder_fax", "aoc_email_notification_minutes_fax", true, recipient);
+            service.Update(Row("fax", ActivityId, "ownerid", new EntityReference("team", Guid.NewGuid()) { Name = "Field Support" }));
+
+            Notify(service, "fax");
+
+            Assert.Contains("Field Support", (string)Single(service, "email")["description"]);
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using Microsoft.Xrm.Sdk.Messages;
 using System.Data;
 using System.Web;
 using System.IO;
+using System.Globalization;
 using System.Security.Cryptography;
 
 namespace SendEmailNotificationForAllActivity
@@ -71,21 +72,21 @@ namespace SendEmailNotificationForAllActivity
                                 notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_task"].ToString());
                             }
 
-                            if (emailreminder_bool == true)
+                            if (emailreminder_bool == true && emailtask.Contains("scheduledstart") && emailtask.Contains("scheduledend") && ((EntityReference)emailtask.Attributes["ownerid"]).LogicalName == "systemuser")
                             {
 
                                 if (emailtask != null)
                                 {
-                                    subject = emailtask.Attributes["subject"].ToString();
-                                    startdate = DateTime.Parse(emailtask.Attributes["scheduledstart"].ToString());
+                                    subject = emailtask.GetAttributeValue<string>("subject");
+                                    startdate = DateTime.Parse(emailtask.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
                                     enddate = DateTime.Parse(emailtask.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailtask.Attributes["ownerid"]).Id;
                                 }
                                 DateTime scheduledstart = new DateTime();
                                 DateTime scheduledend = new DateTime();
 
-                                scheduledstart = DateTime.Parse(emailtask.Attributes["scheduledstart"].ToString());
-                                scheduledend = DateTime.Parse(emailtask.Attributes["scheduledend"].ToString());
+                                scheduledstart = DateTime.Parse(emailtask.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                scheduledend = DateTime.Parse(emailtask.Attributes["scheduledend"].ToString(), null, DateTimeStyles.AssumeUniversal);
 
 
                                 int? usertimezone = RetrieveCurrentUsersSettings(service);
@@ -175,6 +176,7 @@ namespace SendEmailNotificationForAllActivity
                                 startdate = startdate.AddMinutes(notificationmintues);
                                 startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                 email["scheduledstart"] = startdate;
+                                email["delayedemailsendtime"] = startdate;
                                 email["to"] = partys;
                                 email["actualdurationminutes"] = 1;
                                 email["from"] = partys2;
@@ -232,21 +234,21 @@ namespace SendEmailNotificationForAllActivity
                                 notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_fax"].ToString());
                             }
 
-                            if (emailreminder_bool == true)
+                            if (emailreminder_bool == true && emailfax.Contains("scheduledstart") && emailfax.Contains("scheduledend"))
                             {
 
                                 if (emailfax != null)
                                 {
-                                    subject = emailfax.Attributes["subject"].ToString();
-                                    startdate = DateTime.Parse(emailfax.Attributes["scheduledstart"].ToString());
+                                    subject = emailfax.GetAttributeValue<string>("subject");
+                                    startdate = DateTime.Parse(emailfax.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
                                     enddate = DateTime.Parse(emailfax.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailfax.Attributes["ownerid"]).Id;
                                 }
                                 DateTime scheduledstart = new DateTime();
                                 DateTime scheduledend = new DateTime();
 
-                                scheduledstart = DateTime.Parse(emailfax.Attributes["scheduledstart"].ToString());
-                                scheduledend = DateTime.Parse(emailfax.Attributes["scheduledend"].ToString());
+                                scheduledstart = DateTime.Parse(emailfax.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                scheduledend = DateTime.Parse(emailfax.Attributes["scheduledend"].ToString(), null, DateTimeStyles.AssumeUniversal);
 
 
                                 int? usertimezone = RetrieveCurrentUsersSettings(service);
@@ -277,7 +279,7 @@ namespace SendEmailNotificationForAllActivity
 
                                 };
                                 DataCollection<Entity> userCollection = service.RetrieveMultiple(queryUser).Entities;
-                                string resource = userCollection[0].Attributes["fullname"].ToString();
+                                string resource = userCollection.Count > 0 ? userCollection[0].Attributes["fullname"].ToString() : ((EntityReference)emailfax.Attributes["ownerid"]).Name;
 
                                 queryUser = new QueryExpression()
                                 {
@@ -371,7 +373,7 @@ namespace SendEmailNotificationForAllActivity
                                             if (participationtypemask == 1 || participationtypemask == 2) //sender = 1 , to = 2
                                             {
                                                 Entity party = new Entity("activityparty");
-                                                party["partyid"] = new EntityReference("systemuser", partyid);
+                                                party["partyid"] = activitypartyCollection[j].Attributes["partyid"];
                                                 partys[i] = party;
                                                 i++;
                                             }
@@ -402,6 +404,7 @@ namespace SendEmailNotificationForAllActivity
                                     email["subject"] = "Reminder for Fax : " + subject;
                                     email["description"] = "<h3>Hi, </h3><br/>This email is sent to remind you about your event.<br/><br/>" + table + "<br/><br/>Best Regards,<br/>" + System.Net.WebUtility.HtmlEncode(notifier);
                                     email["scheduledstart"] = startdate;
+                                    email["delayedemailsendtime"] = startdate;
                                     email["to"] = partys;
                                     email["actualdurationminutes"] = 1;
                                     email["from"] = partys2;
@@ -462,21 +465,21 @@ namespace SendEmailNotificationForAllActivity
                                 notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_phonecall"].ToString());
                             }
 
-                            if (emailreminder_bool == true)
+                            if (emailreminder_bool == true && emailphonecall.Contains("scheduledstart") && emailphonecall.Contains("scheduledend"))
                             {
 
                                 if (emailphonecall != null)
                                 {
-                                    subject = emailphonecall.Attributes["subject"].ToString();
-                                    startdate = DateTime.Parse(emailphonecall.Attributes["scheduledstart"].ToString());
+                                    subject = emailphonecall.GetAttributeValue<string>("subject");
+                                    startdate = DateTime.Parse(emailphonecall.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
                                     enddate = DateTime.Parse(emailphonecall.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailphonecall.Attributes["ownerid"]).Id;
                                 }
                                 DateTime scheduledstart = new DateTime();
                                 DateTime scheduledend = new DateTime();
 
-                                scheduledstart = DateTime.Parse(emailphonecall.Attributes["scheduledstart"].ToString());
-                                scheduledend = DateTime.Parse(emailphonecall.Attributes["scheduledend"].ToString());
+                                scheduledstart = DateTime.Parse(emailphonecall.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                scheduledend = DateTime.Parse(emailphonecall.Attributes["scheduledend"].ToString(), null, DateTimeStyles.AssumeUniversal);
 
 
                                 int? usertimezone = RetrieveCurrentUsersSettings(service);
@@ -507,7 +510,7 @@ namespace SendEmailNotificationForAllActivity
 
                                 };
                                 DataCollection<Entity> userCollection = service.RetrieveMultiple(queryUser).Entities;
-                                string resource = userCollection[0].Attributes["fullname"].ToString();
+                                string resource = userCollection.Count > 0 ? userCollection[0].Attributes["fullname"].ToString() : ((EntityReference)emailphonecall.Attributes["ownerid"]).Name;
 
                                 queryUser = new QueryExpression()
                                 {
@@ -598,7 +601,7 @@ namespace SendEmailNotificationForAllActivity
                                         if (participationtypemask == 1 || participationtypemask == 2) //sender = 1 , to = 2
                                         {
                                             Entity party = new Entity("activityparty");
-                                            party["partyid"] = new EntityReference("systemuser", partyid);
+                                            party["partyid"] = activitypartyCollection[j].Attributes["partyid"];
                                             partys[i] = party;
                                             i++;
                                         }
@@ -632,6 +635,7 @@ namespace SendEmailNotificationForAllActivity
                                     email["subject"] = "Reminder for PhoneCall : " + subject;
                                     email["description"] = "<h3>Hi,</h3><br/>This email is sent to remind you about your event.<br/><br/>" + table + "<br/><br/>Best Regards,<br/>" + System.Net.WebUtility.HtmlEncode(notifier);
                                     email["scheduledstart"] = startdate;
+                                    email["delayedemailsendtime"] = startdate;
                                     email["to"] = partys;
                                     email["actualdurationminutes"] = 1;
                                     email["from"] = partys2;
@@ -691,21 +695,21 @@ namespace SendEmailNotificationForAllActivity
                                 notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_email"].ToString());
                             }
 
-                            if (emailreminder_bool == true)
+                            if (emailreminder_bool == true && emailemail.Contains("scheduledstart") && emailemail.Contains("scheduledend"))
                             {
 
                                 if (emailemail != null)
                                 {
-                                    subject = emailemail.Attributes["subject"].ToString();
-                                    startdate = DateTime.Parse(emailemail.Attributes["scheduledstart"].ToString());
+                                    subject = emailemail.GetAttributeValue<string>("subject");
+                                    startdate = DateTime.Parse(emailemail.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
                                     enddate = DateTime.Parse(emailemail.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailemail.Attributes["ownerid"]).Id;
                                 }
                                 DateTime scheduledstart = new DateTime();
                                 DateTime scheduledend = new DateTime();
 
-                                scheduledstart = DateTime.Parse(emailemail.Attributes["scheduledstart"].ToString());
-                                scheduledend = DateTime.Parse(emailemail.Attributes["scheduledend"].ToString());
+                                scheduledstart = DateTime.Parse(emailemail.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                scheduledend = DateTime.Parse(emailemail.Attributes["scheduledend"].ToString(), null, DateTimeStyles.AssumeUniversal);
 
 
                                 int? usertimezone = RetrieveCurrentUsersSettings(service);
@@ -736,7 +740,7 @@ namespace SendEmailNotificationForAllActivity
 
                                 };
                                 DataCollection<Entity> userCollection = service.RetrieveMultiple(queryUser).Entities;
-                                string resource = userCollection[0].Attributes["fullname"].ToString();
+                                string resource = userCollection.Count > 0 ? userCollection[0].Attributes["fullname"].ToString() : ((EntityReference)emailemail.Attributes["ownerid"]).Name;
 
                                 queryUser = new QueryExpression()
                                 {
@@ -833,7 +837,7 @@ namespace SendEmailNotificationForAllActivity
                                             case 2:
                                             case 3:
                                                 Entity party = new Entity("activityparty");
-                                                party["partyid"] = new EntityReference("systemuser", partyid);
+                                                party["partyid"] = activitypartyCollection[j].Attributes["partyid"];
                                                 partys[i] = party;
                                                 i++;
                                                 break;
@@ -868,6 +872,7 @@ namespace SendEmailNotificationForAllActivity
                                     email["subject"] = "Reminder for Email : " + subject;
                                     email["description"] = "<h3>Hi " + System.Net.WebUtility.HtmlEncode(resource) + ", </h3><br/>This email is sent to remind you about your event.<br/><br/>" + table + "<br/><br/>Best Regards,<br/>" + System.Net.WebUtility.HtmlEncode(notifier);
                                     email["scheduledstart"] = startdate;
+                                    email["delayedemailsendtime"] = startdate;
                                     email["to"] = partys;
                                     email["actualdurationminutes"] = 1;
                                     email["from"] = partys2;
@@ -929,21 +934,21 @@ namespace SendEmailNotificationForAllActivity
                                 notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_letter"].ToString());
                             }
 
-                            if (emailreminder_bool == true)
+                            if (emailreminder_bool == true && emailletter.Contains("scheduledstart") && emailletter.Contains("scheduledend"))
                             {
 
                                 if (emailletter != null)
                                 {
-                                    subject = emailletter.Attributes["subject"].ToString();
-                                    startdate = DateTime.Parse(emailletter.Attributes["scheduledstart"].ToString());
+                                    subject = emailletter.GetAttributeValue<string>("subject");
+                                    startdate = DateTime.Parse(emailletter.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
                                     enddate = DateTime.Parse(emailletter.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailletter.Attributes["ownerid"]).Id;
                                 }
                                 DateTime scheduledstart = new DateTime();
                                 DateTime scheduledend = new DateTime();
 
-                                scheduledstart = DateTime.Parse(emailletter.Attributes["scheduledstart"].ToString());
-                                scheduledend = DateTime.Parse(emailletter.Attributes["scheduledend"].ToString());
+                                scheduledstart = DateTime.Parse(emailletter.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                scheduledend = DateTime.Parse(emailletter.Attributes["scheduledend"].ToString(), null, DateTimeStyles.AssumeUniversal);
 
 
                                 int? usertimezone = RetrieveCurrentUsersSettings(service);
@@ -974,7 +979,7 @@ namespace SendEmailNotificationForAllActivity
 
                                 };
                                 DataCollection<Entity> userCollection = service.RetrieveMultiple(queryUser).Entities;
-                                string resource = userCollection[0].Attributes["fullname"].ToString();
+                                string resource = userCollection.Count > 0 ? userCollection[0].Attributes["fullname"].ToString() : ((EntityReference)emailletter.Attributes["ownerid"]).Name;
 
                                 queryUser = new QueryExpression()
                                 {
@@ -1061,7 +1066,7 @@ namespace SendEmailNotificationForAllActivity
                                         if (participationtypemask == 1 || participationtypemask == 2) //sender = 1 , to = 2
                                         {
                                             Entity party = new Entity("activityparty");
-                                            party["partyid"] = new EntityReference("systemuser", partyid);
+                                            party["partyid"] = activitypartyCollection[j].Attributes["partyid"];
                                             partys[i] = party;
                                             i++;
                                         }
@@ -1095,6 +1100,7 @@ namespace SendEmailNotificationForAllActivity
                                     email["subject"] = "Reminder for Letter : " + subject;
                                     email["description"] = "<h3>Hi,</h3><br/>This email is sent to remind you about your event.<br/><br/>" + table + "<br/><br/>Best Regards,<br/>" + System.Net.WebUtility.HtmlEncode(notifier);
                                     email["scheduledstart"] = startdate;
+                                    email["delayedemailsendtime"] = startdate;
                                     email["to"] = partys;
                                     email["actualdurationminutes"] = 1;
                                     email["from"] = partys2;
@@ -1155,21 +1161,21 @@ namespace SendEmailNotificationForAllActivity
                                 notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_serviceact"].ToString());
                             }
 
-                            if (emailreminder_bool == true)
+                            if (emailreminder_bool == true && emailserviceappointment.Contains("scheduledstart") && emailserviceappointment.Contains("scheduledend") && ((EntityReference)emailserviceappointment.Attributes["ownerid"]).LogicalName == "systemuser")
                             {
 
                                 if (emailserviceappointment != null)
                                 {
-                                    subject = emailserviceappointment.Attributes["subject"].ToString();
-                                    startdate = DateTime.Parse(emailserviceappointment.Attributes["scheduledstart"].ToString());
+                                    subject = emailserviceappointment.GetAttributeValue<string>("subject");
+                                    startdate = DateTime.Parse(emailserviceappointment.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
                                     enddate = DateTime.Parse(emailserviceappointment.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailserviceappointment.Attributes["ownerid"]).Id;
                                 }
                                 DateTime scheduledstart = new DateTime();
                                 DateTime scheduledend = new DateTime();
 
-                                scheduledstart = DateTime.Parse(emailserviceappointment.Attributes["scheduledstart"].ToString());
-                                scheduledend = DateTime.Parse(emailserviceappointment.Attributes["scheduledend"].ToString());
+                                scheduledstart = DateTime.Parse(emailserviceappointment.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                scheduledend = DateTime.Parse(emailserviceappointment.Attributes["scheduledend"].ToString(), null, DateTimeStyles.AssumeUniversal);
 
 
                                 int? usertimezone = RetrieveCurrentUsersSettings(service);
@@ -1259,6 +1265,7 @@ namespace SendEmailNotificationForAllActivity
                                 startdate = startdate.AddMinutes(notificationmintues);
                                 startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                 email["scheduledstart"] = startdate;
+                                email["delayedemailsendtime"] = startdate;
                                 email["to"] = partys;
                                 email["actualdurationminutes"] = 1;
                                 email["from"] = partys2;
@@ -1319,21 +1326,21 @@ namespace SendEmailNotificationForAllActivity
                                 notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_appointment"].ToString());
                             }
 
-                            if (emailreminder_bool == true)
+                            if (emailreminder_bool == true && emailappointment.Contains("scheduledstart") && emailappointment.Contains("scheduledend"))
                             {
 
                                 if (emailappointment != null)
                                 {
-                                    subject = emailappointment.Attributes["subject"].ToString();
-                                    startdate = DateTime.Parse(emailappointment.Attributes["scheduledstart"].ToString());
+                                    subject = emailappointment.GetAttributeValue<string>("subject");
+                                    startdate = DateTime.Parse(emailappointment.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
                                     enddate = DateTime.Parse(emailappointment.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailappointment.Attributes["ownerid"]).Id;
                                 }
                                 DateTime scheduledstart = new DateTime();
                                 DateTime scheduledend = new DateTime();
 
-                                scheduledstart = DateTime.Parse(emailappointment.Attributes["scheduledstart"].ToString());
-                                scheduledend = DateTime.Parse(emailappointment.Attributes["scheduledend"].ToString());
+                                scheduledstart = DateTime.Parse(emailappointment.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                scheduledend = DateTime.Parse(emailappointment.Attributes["scheduledend"].ToString(), null, DateTimeStyles.AssumeUniversal);
 
 
                                 int? usertimezone = RetrieveCurrentUsersSettings(service);
@@ -1364,7 +1371,7 @@ namespace SendEmailNotificationForAllActivity
 
                                 };
                                 DataCollection<Entity> userCollection = service.RetrieveMultiple(queryUser).Entities;
-                                string resource = userCollection[0].Attributes["fullname"].ToString();
+                                string resource = userCollection.Count > 0 ? userCollection[0].Attributes["fullname"].ToString() : ((EntityReference)emailappointment.Attributes["ownerid"]).Name;
 
 
                                 queryUser = new QueryExpression()
@@ -1458,7 +1465,7 @@ namespace SendEmailNotificationForAllActivity
                                         if (participationtypemask == 5 || participationtypemask == 6)
                                         {
                                             Entity party = new Entity("activityparty");
-                                            party["partyid"] = new EntityReference("systemuser", partyid);
+                                            party["partyid"] = activitypartyCollection[j].Attributes["partyid"];
                                             partys[i] = party;
                                             i++;
                                         }
@@ -1491,6 +1498,7 @@ namespace SendEmailNotificationForAllActivity
                                     email["subject"] = "Reminder for " + eventType + " : " + subject;
                                     email["description"] = "<h3>Hi, </h3><br/>This email is sent to remind you about your event.<br/><br/>" + table + "<br/><br/>Best Regards,<br/>" + System.Net.WebUtility.HtmlEncode(notifier);
                                     email["scheduledstart"] = startdate;
+                                    email["delayedemailsendtime"] = startdate;
                                     email["to"] = partys;
                                     email["actualdurationminutes"] = 1;
                                     email["from"] = partys2;
