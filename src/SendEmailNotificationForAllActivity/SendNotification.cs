@@ -64,12 +64,12 @@ namespace SendEmailNotificationForAllActivity
 
                             };
                             Boolean emailreminder_bool = false;
-                            int notificationmintues = 0;
+                            int notificationminutes = 0;
                             DataCollection<Entity> configurationcollection = service.RetrieveMultiple(configurationquery).Entities;
                             if (configurationcollection.Count > 0)
                             {
                                 emailreminder_bool = Boolean.Parse(configurationcollection[0].Attributes["aoc_isemail_reminder_task"].ToString());
-                                notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_task"].ToString());
+                                notificationminutes = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_task"].ToString());
                             }
 
                             if (emailreminder_bool == true && emailtask.Contains("scheduledstart") && emailtask.Contains("scheduledend") && ((EntityReference)emailtask.Attributes["ownerid"]).LogicalName == "systemuser")
@@ -172,8 +172,8 @@ namespace SendEmailNotificationForAllActivity
                                 email["subject"] = "Reminder for Task : " + subject;
                                 email["description"] = "<h3>Hi " + System.Net.WebUtility.HtmlEncode(resource) + ", </h3><br/>This email is sent to remind you about your event.<br/><br/>" + table + "<br/><br/>Best Regards,<br/>" + System.Net.WebUtility.HtmlEncode(notifier);
 
-                                notificationmintues = notificationmintues * -1;
-                                startdate = startdate.AddMinutes(notificationmintues);
+                                notificationminutes = notificationminutes * -1;
+                                startdate = startdate.AddMinutes(notificationminutes);
                                 startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                 email["scheduledstart"] = startdate;
                                 email["delayedemailsendtime"] = startdate;
@@ -196,7 +196,7 @@ namespace SendEmailNotificationForAllActivity
                                         TrackingToken = ""
                                     };
 
-                                    SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                    service.Execute(sendEmailreq);
                                 }
                                 catch (System.Exception ex)
                                 {
@@ -205,7 +205,6 @@ namespace SendEmailNotificationForAllActivity
 
                             }//bool
                         }//task check
-                        //0.0 FAX
                         if (entity.LogicalName == "fax")
                         {
                             Guid activityId = entity.Id;
@@ -226,12 +225,12 @@ namespace SendEmailNotificationForAllActivity
 
                             };
                             Boolean emailreminder_bool = false;
-                            int notificationmintues = 0;
+                            int notificationminutes = 0;
                             DataCollection<Entity> configurationcollection = service.RetrieveMultiple(configurationquery).Entities;
                             if (configurationcollection.Count > 0)
                             {
                                 emailreminder_bool = Boolean.Parse(configurationcollection[0].Attributes["aoc_isemail_reminder_fax"].ToString());
-                                notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_fax"].ToString());
+                                notificationminutes = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_fax"].ToString());
                             }
 
                             if (emailreminder_bool == true && emailfax.Contains("scheduledstart") && emailfax.Contains("scheduledend"))
@@ -396,8 +395,8 @@ namespace SendEmailNotificationForAllActivity
 
 
 
-                                    notificationmintues = notificationmintues * -1;
-                                    startdate = startdate.AddMinutes(notificationmintues);
+                                    notificationminutes = notificationminutes * -1;
+                                    startdate = startdate.AddMinutes(notificationminutes);
                                     startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                     Entity email = new Entity("email");
                                     email.LogicalName = "email";
@@ -425,7 +424,7 @@ namespace SendEmailNotificationForAllActivity
                                             TrackingToken = ""
                                         };
 
-                                        SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                        service.Execute(sendEmailreq);
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -436,7 +435,6 @@ namespace SendEmailNotificationForAllActivity
                         }
 
 
-                        //0.1 
                         if (entity.LogicalName == "phonecall")
                         {
                             Guid activityId = entity.Id;
@@ -457,12 +455,12 @@ namespace SendEmailNotificationForAllActivity
 
                             };
                             Boolean emailreminder_bool = false;
-                            int notificationmintues = 0;
+                            int notificationminutes = 0;
                             DataCollection<Entity> configurationcollection = service.RetrieveMultiple(configurationquery).Entities;
                             if (configurationcollection.Count > 0)
                             {
                                 emailreminder_bool = Boolean.Parse(configurationcollection[0].Attributes["aoc_isemail_reminder_phonecall"].ToString());
-                                notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_phonecall"].ToString());
+                                notificationminutes = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_phonecall"].ToString());
                             }
 
                             if (emailreminder_bool == true && emailphonecall.Contains("scheduledstart") && emailphonecall.Contains("scheduledend"))
@@ -627,8 +625,8 @@ namespace SendEmailNotificationForAllActivity
 
 
 
-                                    notificationmintues = notificationmintues * -1;
-                                    startdate = startdate.AddMinutes(notificationmintues);
+                                    notificationminutes = notificationminutes * -1;
+                                    startdate = startdate.AddMinutes(notificationminutes);
                                     startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                     Entity email = new Entity("email");
                                     email.LogicalName = "email";
@@ -655,7 +653,7 @@ namespace SendEmailNotificationForAllActivity
                                             TrackingToken = ""
                                         };
 
-                                        SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                        service.Execute(sendEmailreq);
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -666,7 +664,6 @@ namespace SendEmailNotificationForAllActivity
                             }//bool
                         }
 
-                        //0.2
                         if (entity.LogicalName == "email")
                         {
                             Guid activityId = entity.Id;
@@ -687,12 +684,12 @@ namespace SendEmailNotificationForAllActivity
 
                             };
                             Boolean emailreminder_bool = false;
-                            int notificationmintues = 0;
+                            int notificationminutes = 0;
                             DataCollection<Entity> configurationcollection = service.RetrieveMultiple(configurationquery).Entities;
                             if (configurationcollection.Count > 0)
                             {
                                 emailreminder_bool = Boolean.Parse(configurationcollection[0].Attributes["aoc_isemail_reminder_email"].ToString());
-                                notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_email"].ToString());
+                                notificationminutes = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_email"].ToString());
                             }
 
                             if (emailreminder_bool == true && emailemail.Contains("scheduledstart") && emailemail.Contains("scheduledend"))
@@ -864,8 +861,8 @@ namespace SendEmailNotificationForAllActivity
 
 
 
-                                    notificationmintues = notificationmintues * -1;
-                                    startdate = startdate.AddMinutes(notificationmintues);
+                                    notificationminutes = notificationminutes * -1;
+                                    startdate = startdate.AddMinutes(notificationminutes);
                                     startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                     Entity email = new Entity("email");
                                     email.LogicalName = "email";
@@ -892,7 +889,7 @@ namespace SendEmailNotificationForAllActivity
                                             TrackingToken = ""
                                         };
 
-                                        SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                        service.Execute(sendEmailreq);
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -905,7 +902,6 @@ namespace SendEmailNotificationForAllActivity
 
 
 
-                        //0.3
                         if (entity.LogicalName == "letter")
                         {
                             Guid activityId = entity.Id;
@@ -926,12 +922,12 @@ namespace SendEmailNotificationForAllActivity
 
                             };
                             Boolean emailreminder_bool = false;
-                            int notificationmintues = 0;
+                            int notificationminutes = 0;
                             DataCollection<Entity> configurationcollection = service.RetrieveMultiple(configurationquery).Entities;
                             if (configurationcollection.Count > 0)
                             {
                                 emailreminder_bool = Boolean.Parse(configurationcollection[0].Attributes["aoc_isemail_reminder_letter"].ToString());
-                                notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_letter"].ToString());
+                                notificationminutes = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_letter"].ToString());
                             }
 
                             if (emailreminder_bool == true && emailletter.Contains("scheduledstart") && emailletter.Contains("scheduledend"))
@@ -1092,8 +1088,8 @@ namespace SendEmailNotificationForAllActivity
 
 
 
-                                    notificationmintues = notificationmintues * -1;
-                                    startdate = startdate.AddMinutes(notificationmintues);
+                                    notificationminutes = notificationminutes * -1;
+                                    startdate = startdate.AddMinutes(notificationminutes);
                                     startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                     Entity email = new Entity("email");
                                     email.LogicalName = "email";
@@ -1120,7 +1116,7 @@ namespace SendEmailNotificationForAllActivity
                                             TrackingToken = ""
                                         };
 
-                                        SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                        service.Execute(sendEmailreq);
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -1132,7 +1128,6 @@ namespace SendEmailNotificationForAllActivity
 
 
 
-                        //0.4
                         if (entity.LogicalName == "serviceappointment")
                         {
                             Guid activityId = entity.Id;
@@ -1153,12 +1148,12 @@ namespace SendEmailNotificationForAllActivity
 
                             };
                             Boolean emailreminder_bool = false;
-                            int notificationmintues = 0;
+                            int notificationminutes = 0;
                             DataCollection<Entity> configurationcollection = service.RetrieveMultiple(configurationquery).Entities;
                             if (configurationcollection.Count > 0)
                             {
                                 emailreminder_bool = Boolean.Parse(configurationcollection[0].Attributes["aoc_isemail_reminder_serviceactivity"].ToString());
-                                notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_serviceact"].ToString());
+                                notificationminutes = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_serviceact"].ToString());
                             }
 
                             if (emailreminder_bool == true && emailserviceappointment.Contains("scheduledstart") && emailserviceappointment.Contains("scheduledend") && ((EntityReference)emailserviceappointment.Attributes["ownerid"]).LogicalName == "systemuser")
@@ -1261,8 +1256,8 @@ namespace SendEmailNotificationForAllActivity
                                 email["subject"] = "Reminder for Service Activity : " + subject;
                                 email["description"] = "<h3>Hi " + System.Net.WebUtility.HtmlEncode(resource) + ", </h3><br/>This email is sent to remind you about your event.<br/><br/>" + table + "<br/><br/>Best Regards,<br/>" + System.Net.WebUtility.HtmlEncode(notifier);
 
-                                notificationmintues = notificationmintues * -1;
-                                startdate = startdate.AddMinutes(notificationmintues);
+                                notificationminutes = notificationminutes * -1;
+                                startdate = startdate.AddMinutes(notificationminutes);
                                 startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                 email["scheduledstart"] = startdate;
                                 email["delayedemailsendtime"] = startdate;
@@ -1285,7 +1280,7 @@ namespace SendEmailNotificationForAllActivity
                                         TrackingToken = ""
                                     };
 
-                                    SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                    service.Execute(sendEmailreq);
                                 }
                                 catch (System.Exception ex)
                                 {
@@ -1297,7 +1292,6 @@ namespace SendEmailNotificationForAllActivity
 
 
 
-                        //0.5 Appointment
                         if (entity.LogicalName == "appointment")
                         {
                             Guid activityId = entity.Id;
@@ -1309,7 +1303,7 @@ namespace SendEmailNotificationForAllActivity
                             string subject = "";
                             Guid ownerid = new Guid();
                             Boolean emailreminder_bool = false;
-                            int notificationmintues = 0;
+                            int notificationminutes = 0;
                             QueryExpression configurationquery = new QueryExpression()
                             {
                                 Distinct = false,
@@ -1323,7 +1317,7 @@ namespace SendEmailNotificationForAllActivity
                             if (configurationcollection.Count > 0)
                             {
                                 emailreminder_bool = Boolean.Parse(configurationcollection[0].Attributes["aoc_isemail_reminder_appointment"].ToString());
-                                notificationmintues = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_appointment"].ToString());
+                                notificationminutes = Int32.Parse(configurationcollection[0].Attributes["aoc_email_notification_minutes_appointment"].ToString());
                             }
 
                             if (emailreminder_bool == true && emailappointment.Contains("scheduledstart") && emailappointment.Contains("scheduledend"))
@@ -1490,8 +1484,8 @@ namespace SendEmailNotificationForAllActivity
                                     table += "<tr><td style='padding: 0px 2px; border:1px solid #ececec;width:100px;'>Resource </td><td style='padding: 0px 2px; border:1px solid #ececec; width:600px;'>" + System.Net.WebUtility.HtmlEncode(resource) + "</td></tr>";
                                     table += "</tbody></table>";
 
-                                    notificationmintues = notificationmintues * -1;
-                                    startdate = startdate.AddMinutes(notificationmintues);
+                                    notificationminutes = notificationminutes * -1;
+                                    startdate = startdate.AddMinutes(notificationminutes);
                                     startdate = TimeZoneInfo.ConvertTimeToUtc(startdate);
                                     Entity email = new Entity("email");
                                     email.LogicalName = "email";
@@ -1518,7 +1512,7 @@ namespace SendEmailNotificationForAllActivity
                                             TrackingToken = ""
                                         };
 
-                                        SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                        service.Execute(sendEmailreq);
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -1566,7 +1560,7 @@ namespace SendEmailNotificationForAllActivity
                                         ConditionOperator.EqualUserId)
                             }
                     }
-                }).Entities[0].ToEntity<Entity>();
+                }).Entities[0];
 
             return (int?)currentUsersSettings.Attributes["timezonecode"];
         }
