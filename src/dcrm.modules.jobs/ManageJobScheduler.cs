@@ -20,7 +20,7 @@ namespace JobAllInOneCalendar
             IOrganizationServiceFactory factory = executionContext.GetExtension<IOrganizationServiceFactory>();
             IOrganizationService service = factory.CreateOrganizationService(context.UserId);
 
-            var queryaddonauth = new QueryExpression
+            var query = new QueryExpression
             {
                 Distinct = false,
                 EntityName = "new_briritiajobscheduler",
@@ -36,17 +36,17 @@ namespace JobAllInOneCalendar
                 }
             };
 
-            DataCollection<Entity> xjpjschedulerdetailsentity = service.RetrieveMultiple(queryaddonauth).Entities;
-            if (xjpjschedulerdetailsentity.Count <= 0)
+            DataCollection<Entity> schedulerdetailsentity = service.RetrieveMultiple(query).Entities;
+            if (schedulerdetailsentity.Count <= 0)
             {
                 var record = new Entity("new_briritiajobscheduler");
 
                 record["new_name"] = "Scheduler dynamiccrm-all-in-one-calendar";
-                Guid recordid = service.Create(record);
+                service.Create(record);
             }
 
 
-            queryaddonauth = new QueryExpression
+            query = new QueryExpression
             {
                 Distinct = false,
                 EntityName = "new_briritiadata",
@@ -63,10 +63,10 @@ namespace JobAllInOneCalendar
                 }
             };
 
-            var briritiadataentity = service.RetrieveMultiple(queryaddonauth).Entities;
+            var briritiadataentity = service.RetrieveMultiple(query).Entities;
             if (briritiadataentity.Count > 0)
             {
-                queryaddonauth = new QueryExpression
+                query = new QueryExpression
                 {
                     EntityName = "asyncoperation",
                     ColumnSet = new ColumnSet(
@@ -81,18 +81,18 @@ namespace JobAllInOneCalendar
                         }
                     }
                 };
-                EntityCollection xjpjasyncoperationdata = service.RetrieveMultiple(queryaddonauth);
+                EntityCollection asyncoperationdatasucceeded = service.RetrieveMultiple(query);
 
-                if (xjpjasyncoperationdata.Entities.Count > 0)
+                if (asyncoperationdatasucceeded.Entities.Count > 0)
                 {
-                    foreach (Entity record in xjpjasyncoperationdata.Entities)
+                    foreach (Entity record in asyncoperationdatasucceeded.Entities)
                     {
                         service.Delete("asyncoperation", new Guid(record["asyncoperationid"].ToString()));
                     }
                 }
 
 
-                queryaddonauth = new QueryExpression
+                query = new QueryExpression
                 {
                     EntityName = "asyncoperation",
                     ColumnSet = new ColumnSet(
@@ -107,7 +107,7 @@ namespace JobAllInOneCalendar
                         }
                     }
                 };
-                var asyncoperationdata = service.RetrieveMultiple(queryaddonauth);
+                var asyncoperationdata = service.RetrieveMultiple(query);
                 if (asyncoperationdata.Entities.Count > 0)
                 {
                     Entity record = new Entity("asyncoperation");
@@ -123,7 +123,7 @@ namespace JobAllInOneCalendar
                 }
 
 
-                queryaddonauth = new QueryExpression
+                query = new QueryExpression
                 {
                     EntityName = "asyncoperation",
                     ColumnSet = new ColumnSet(
@@ -139,11 +139,11 @@ namespace JobAllInOneCalendar
                         }
                     }
                 };
-                EntityCollection asyncoperationdatapending = service.RetrieveMultiple(queryaddonauth);
+                EntityCollection asyncoperationdatacancelled = service.RetrieveMultiple(query);
 
-                if (asyncoperationdatapending.Entities.Count > 0)
+                if (asyncoperationdatacancelled.Entities.Count > 0)
                 {
-                    foreach (Entity record in asyncoperationdatapending.Entities)
+                    foreach (Entity record in asyncoperationdatacancelled.Entities)
                     {
                         service.Delete("asyncoperation", new Guid(record["asyncoperationid"].ToString()));
                     }
@@ -157,7 +157,7 @@ namespace JobAllInOneCalendar
                 
                 try
                 {
-                    queryaddonauth = new QueryExpression
+                    query = new QueryExpression
                     {
                         EntityName = "new_briritiajobscheduler",
                         ColumnSet = new ColumnSet("new_name"),
@@ -178,7 +178,7 @@ namespace JobAllInOneCalendar
                     var deleteRequest = new BulkDeleteRequest
                     {
                         JobName = JobName,
-                        QuerySet = new[] { queryaddonauth },
+                        QuerySet = new[] { query },
                         StartDateTime = System.DateTime.UtcNow,
                         RecurrencePattern = RecurrencePattern,
                         SendEmailNotification = false,
