@@ -44,7 +44,7 @@ namespace Microsoft.Crm.Sdk.Samples
                 {
                     IOrganizationServiceFactory serviceFactory =
                       (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
-                    IOrganizationService service = serviceFactory.CreateOrganizationService((Guid)context.UserId);
+                    IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);
 
                     // The InputParameters collection contains all the data passed in the message request.
                     Guid fromUserId = context.UserId;

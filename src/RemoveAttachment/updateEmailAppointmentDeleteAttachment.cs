@@ -20,9 +20,9 @@ namespace RemoveAttachment
 
                 #region get regarding activity ID
                 EntityReference value = (EntityReference)context.InputParameters["Target"];
-                Guid ATTachmentID = value.Id;
+                Guid AttachmentID = value.Id;
 
-                QueryExpression gotregingIDquery = new QueryExpression()
+                QueryExpression attachmentQuery = new QueryExpression()
                 {
                     Distinct = false,
                     EntityName = "activitymimeattachment",
@@ -32,21 +32,21 @@ namespace RemoveAttachment
                     {
                         Conditions =
                         {
-                           new ConditionExpression("activitymimeattachmentid", ConditionOperator.Equal, ATTachmentID)
+                           new ConditionExpression("activitymimeattachmentid", ConditionOperator.Equal, AttachmentID)
 
                         }
                     }
                 };
 
-                DataCollection<Entity> gotregingID = service.RetrieveMultiple(gotregingIDquery).Entities;
+                DataCollection<Entity> attachments = service.RetrieveMultiple(attachmentQuery).Entities;
                 #endregion
 
-                if (gotregingID.Count > 0)
+                if (attachments.Count > 0)
                 {
-                    Guid RegardingActivityGuID = new Guid(((EntityReference)gotregingID[0].Attributes["objectid"]).Id.ToString());
-                    string objecttypecode = gotregingID[0].Attributes["objecttypecode"].ToString();
+                    Guid RegardingActivityGuid = ((EntityReference)attachments[0].Attributes["objectid"]).Id;
+                    string objecttypecode = attachments[0].Attributes["objecttypecode"].ToString();
                     #region check if there other attachment exists and update activity if needed
-                    QueryExpression gotregingIDotherAttachmentquery = new QueryExpression()
+                    QueryExpression otherAttachmentQuery = new QueryExpression()
                     {
                         Distinct = false,
                         EntityName = "activitymimeattachment",
@@ -56,19 +56,19 @@ namespace RemoveAttachment
                         {
                             Conditions =
                         {
-                           new ConditionExpression("objectid", ConditionOperator.Equal, RegardingActivityGuID)
+                           new ConditionExpression("objectid", ConditionOperator.Equal, RegardingActivityGuid)
 
                         }
                         }
                     };
 
-                    DataCollection<Entity> gotregingIDotherAttachmentCheck = service.RetrieveMultiple(gotregingIDotherAttachmentquery).Entities;
+                    DataCollection<Entity> otherAttachments = service.RetrieveMultiple(otherAttachmentQuery).Entities;
                     // if we have more than one it means there other attachments, so we need not to do anything
                     //but check to see if we have one attachment(itself still have not deleted) then need to update
                     // the activity has attachemnt field to false
-                    if (gotregingIDotherAttachmentCheck.Count > 1)
+                    if (otherAttachments.Count > 1)
                     {
-                        Entity entity = service.Retrieve(objecttypecode,   RegardingActivityGuID, new ColumnSet(new String[] { "aoc_has_attachment" }));
+                        Entity entity = service.Retrieve(objecttypecode,   RegardingActivityGuid, new ColumnSet(new String[] { "aoc_has_attachment" }));
                        
                        entity["aoc_has_attachment"] = true;
                         service.Update(entity);
@@ -77,7 +77,7 @@ namespace RemoveAttachment
                     }
                     else
                     {
-                        Entity entity = service.Retrieve(objecttypecode, RegardingActivityGuID, new ColumnSet(new String[] { "aoc_has_attachment" }));
+                        Entity entity = service.Retrieve(objecttypecode, RegardingActivityGuid, new ColumnSet(new String[] { "aoc_has_attachment" }));
                         entity["aoc_has_attachment"] = false;
                         service.Update(entity);
                     }

@@ -273,13 +273,13 @@ namespace Microsoft.Crm.Sdk.Samples
                 }
             };
 
-            DataCollection<Entity> xjpjschedulerdetailsentity = service.RetrieveMultiple(queryaddonauth).Entities;
-            if (xjpjschedulerdetailsentity.Count <= 0)
+            DataCollection<Entity> schedulerdetailsentity = service.RetrieveMultiple(queryaddonauth).Entities;
+            if (schedulerdetailsentity.Count <= 0)
             {
                 var record = new Entity("new_briritiajobscheduler");
 
                 record["new_name"] = "Scheduler dynamiccrm-all-in-one-calendar";
-                Guid recordid = service.Create(record);
+                service.Create(record);
             }
         }
 
