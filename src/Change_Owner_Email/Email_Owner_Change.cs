@@ -166,7 +166,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     sendMailReq.IssueSend = true;
                                     sendMailReq.TrackingToken = "";
 
-                                    var resp = (SendEmailResponse)service.Execute(sendMailReq);
+                                    service.Execute(sendMailReq);
                                 }
                             }
 
