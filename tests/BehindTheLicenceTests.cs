@@ -1,6 +1,7 @@
 namespace Tests
 {
     using System;
+    using System.IO;
     using Crm;
     using Microsoft.Crm.Sdk.Samples;
     using Microsoft.Xrm.Sdk;
@@ -58,6 +59,29 @@ namespace Tests
             ParameterCollection output = Run(new CheckUser(), Stored(licence, withDataRow), new EntityReference("new_briritiadata", DataRow));
 
             Assert.Equal(expected, output["Response"]);
+        }
+
+        [Fact]
+        public void AnUnreadableLicenceIsTracedWithItsCause()
+        {
+            Assert.Contains("Exception: ", Traced(new SetAllUsers(), Call));
+            Assert.Contains("Exception: ", Traced(new CheckUser(), new EntityReference("new_briritiadata", DataRow)));
+        }
+
+        private static string Traced(object step, EntityReference target)
+        {
+            StringWriter trace = new StringWriter();
+            TextWriter error = Console.Error;
+            Console.SetError(trace);
+            try
+            {
+                Run(step, Stored("not-a-licence"), target);
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            return trace.ToString();
         }
 
         [Theory]

@@ -191,6 +191,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             }
                             catch (Exception es)
                             {
+                                tracer.Trace("{0}", es.ToString());
                                 context.OutputParameters["Response"] = "Catch Error 1";
                             }
                             finally
@@ -211,6 +212,7 @@ namespace Microsoft.Crm.Sdk.Samples
                 }
                 catch (Exception es)
                 {
+                    tracer.Trace("{0}", es.ToString());
                     context.OutputParameters["Response"] = "Catch Error 2";
                 }
             }

@@ -174,9 +174,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                 context.OutputParameters["Response"] = "Done";
 
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-
+                                tracingService.Trace("{0}", ex.ToString());
                                 context.OutputParameters["Response"] = "Error";
                                 
                             }
