@@ -55,14 +55,16 @@ namespace Tests
             Assert.Equal(3, ((OptionSetValue)email["statuscode"]).Value);
         }
 
-        [Fact]
-        public void DatesAsTheServiceGivesThemKeepTheirTimeOnAServerOutsideUtc()
+        [Theory]
+        [InlineData("Asia/Tokyo", 12, 14, 9, 0)]
+        [InlineData("America/New_York", 3, 8, 7, 10)]
+        public void DatesAsTheServiceGivesThemKeepTheirTimeOnAServerOutsideUtc(string serverZone, int month, int day, int hour, int minute)
         {
+            DateTime start = new DateTime(2026, month, day, hour, minute, 0, DateTimeKind.Utc);
             OrganizationService service = Calendar("task", "aoc_isemail_reminder_task", "aoc_email_notification_minutes_task", true);
-            service.Update(Row("task", ActivityId, "scheduledstart", new DateTime(2026, 12, 14, 9, 0, 0, DateTimeKind.Utc),
-                "scheduledend", new DateTime(2026, 12, 14, 10, 0, 0, DateTimeKind.Utc)));
+            service.Update(Row("task", ActivityId, "scheduledstart", start, "scheduledend", start.AddHours(1)));
             string zone = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            Environment.SetEnvironmentVariable("TZ", serverZone);
             TimeZoneInfo.ClearCachedData();
             try
             {
@@ -75,8 +77,16 @@ namespace Tests
             }
 
             Entity email = Single(service, "email");
-            Assert.Equal(new DateTime(2026, 12, 14, 8, 30, 0, DateTimeKind.Utc), ((DateTime)email["scheduledstart"]).ToUniversalTime());
-            Assert.Contains(new DateTime(2026, 12, 14, 10, 0, 0).ToString(), (string)email["description"]);
+            Assert.Equal(start.AddMinutes(-30), ((DateTime)email["scheduledstart"]).ToUniversalTime());
+            Assert.Contains(start.AddHours(1).ToString(), (string)email["description"]);
+        }
+
+        [Fact]
+        public void TextOutsideAsciiSurvivesTheCipher()
+        {
+            SendNotification notification = new SendNotification();
+
+            Assert.Equal("Zoë Müller", notification.DecryptString(notification.EncryptString("Zoë Müller")));
         }
 
         [Theory]

@@ -78,7 +78,7 @@ namespace SendEmailNotificationForAllActivity
                                 if (emailtask != null)
                                 {
                                     subject = emailtask.GetAttributeValue<string>("subject");
-                                    startdate = DateTime.Parse(emailtask.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                    startdate = DateTime.Parse(emailtask.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                                     enddate = DateTime.Parse(emailtask.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailtask.Attributes["ownerid"]).Id;
                                 }
@@ -239,7 +239,7 @@ namespace SendEmailNotificationForAllActivity
                                 if (emailfax != null)
                                 {
                                     subject = emailfax.GetAttributeValue<string>("subject");
-                                    startdate = DateTime.Parse(emailfax.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                    startdate = DateTime.Parse(emailfax.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                                     enddate = DateTime.Parse(emailfax.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailfax.Attributes["ownerid"]).Id;
                                 }
@@ -469,7 +469,7 @@ namespace SendEmailNotificationForAllActivity
                                 if (emailphonecall != null)
                                 {
                                     subject = emailphonecall.GetAttributeValue<string>("subject");
-                                    startdate = DateTime.Parse(emailphonecall.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                    startdate = DateTime.Parse(emailphonecall.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                                     enddate = DateTime.Parse(emailphonecall.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailphonecall.Attributes["ownerid"]).Id;
                                 }
@@ -698,7 +698,7 @@ namespace SendEmailNotificationForAllActivity
                                 if (emailemail != null)
                                 {
                                     subject = emailemail.GetAttributeValue<string>("subject");
-                                    startdate = DateTime.Parse(emailemail.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                    startdate = DateTime.Parse(emailemail.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                                     enddate = DateTime.Parse(emailemail.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailemail.Attributes["ownerid"]).Id;
                                 }
@@ -936,7 +936,7 @@ namespace SendEmailNotificationForAllActivity
                                 if (emailletter != null)
                                 {
                                     subject = emailletter.GetAttributeValue<string>("subject");
-                                    startdate = DateTime.Parse(emailletter.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                    startdate = DateTime.Parse(emailletter.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                                     enddate = DateTime.Parse(emailletter.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailletter.Attributes["ownerid"]).Id;
                                 }
@@ -1162,7 +1162,7 @@ namespace SendEmailNotificationForAllActivity
                                 if (emailserviceappointment != null)
                                 {
                                     subject = emailserviceappointment.GetAttributeValue<string>("subject");
-                                    startdate = DateTime.Parse(emailserviceappointment.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                    startdate = DateTime.Parse(emailserviceappointment.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                                     enddate = DateTime.Parse(emailserviceappointment.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailserviceappointment.Attributes["ownerid"]).Id;
                                 }
@@ -1326,7 +1326,7 @@ namespace SendEmailNotificationForAllActivity
                                 if (emailappointment != null)
                                 {
                                     subject = emailappointment.GetAttributeValue<string>("subject");
-                                    startdate = DateTime.Parse(emailappointment.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal);
+                                    startdate = DateTime.Parse(emailappointment.Attributes["scheduledstart"].ToString(), null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                                     enddate = DateTime.Parse(emailappointment.Attributes["scheduledend"].ToString());
                                     ownerid = ((EntityReference)emailappointment.Attributes["ownerid"]).Id;
                                 }
@@ -1622,7 +1622,7 @@ namespace SendEmailNotificationForAllActivity
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     {
                         // Create a byte array to hold the plain text
-                        var plainBytes = Encoding.ASCII.GetBytes(plainText);
+                        var plainBytes = Encoding.UTF8.GetBytes(plainText);
                         // Encrypt the input plaintext string.
                         csEncrypt.Write(plainBytes, 0, plainBytes.Length);
                         // Complete the encryption process.
@@ -1670,7 +1670,7 @@ namespace SendEmailNotificationForAllActivity
                         csDecrypt.FlushFinalBlock();
 
                         byte[] decryptedBytes = msDencrypt.ToArray();
-                        plaintext = Encoding.ASCII.GetString(decryptedBytes, 0, decryptedBytes.Length);
+                        plaintext = Encoding.UTF8.GetString(decryptedBytes, 0, decryptedBytes.Length);
                     }
                     finally
                     {
